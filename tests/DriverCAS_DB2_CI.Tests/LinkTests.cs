@@ -1,4 +1,3 @@
-using System.Net;
 using DriverCAS_DB2_CI;
 using ScaleStandIn;
 using Xunit;
@@ -28,7 +27,7 @@ namespace DriverCAS_DB2_CI.Tests
         {
             using var scale = new StandInScale(ScaleType.DB2, 1);
             var driver = new DriverCAS();
-            driver.ConnectTCP(new IPEndPoint(IPAddress.Loopback, scale.Port), ScaleType.DB2, 1000);
+            driver.ConnectTCP(TcpTests.At(scale), ScaleType.DB2, 1000);
             Assert.True(driver.IsConnected);
             Assert.True(driver.IsTcpConnected);
             driver.Disconnect();

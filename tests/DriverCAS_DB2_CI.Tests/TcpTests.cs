@@ -18,7 +18,7 @@ namespace DriverCAS_DB2_CI.Tests
             { ScaleType.CI5010_F22_5, 1500 },
         };
 
-        static IPEndPoint At(StandInScale scale) => new IPEndPoint(IPAddress.Loopback, scale.Port);
+        internal static IPEndPoint At(StandInScale scale) => new IPEndPoint(IPAddress.Loopback, scale.Port);
 
         [Theory, MemberData(nameof(Scales))]
         public void WeighsWithNamedType(ScaleType type, double weight)
