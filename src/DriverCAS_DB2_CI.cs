@@ -155,6 +155,8 @@ namespace DriverCAS_DB2_CI
             }
             catch (Exception ex)
             {
+                // A failed connect closes what it opened, so no link is left half-open.
+                Disconnect();
                 // A DriverCASException passes through unchanged. Any other exception is wrapped
                 // with its full text, so callers only ever catch DriverCASException.
                 if (ex is DriverCASException)
@@ -193,6 +195,8 @@ namespace DriverCAS_DB2_CI
             }
             catch (Exception ex)
             {
+                // Closes the client, which also drops a connect still pending after the timeout.
+                Disconnect();
                 if (ex is DriverCASException)
                     throw ex;
                 throw new DriverCASException(ex.ToString());

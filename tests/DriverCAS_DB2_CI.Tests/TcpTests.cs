@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using DriverCAS_DB2_CI;
 using ScaleStandIn;
 using Xunit;
@@ -64,15 +66,46 @@ namespace DriverCAS_DB2_CI.Tests
         }
 
         [Fact]
+        public void ConnectTimeoutDropsPendingConnect()
+        {
+            // A listener whose accept queue is full drops new SYNs, so a connect stays pending.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start(1);
+            var at = (IPEndPoint)listener.LocalEndpoint;
+            var queued = new List<TcpClient>();
+            try
+            {
+                do
+                    queued.Add(new TcpClient());
+                while (queued[^1].ConnectAsync(at.Address, at.Port).Wait(200));
+                queued[^1].Dispose();
+                var ex = Assert.Throws<DriverCAS.DriverCASException>(() => new DriverCAS().ConnectTCP(at, ScaleType.DB2, 200));
+                Assert.Contains("User timeout!", ex.Message);
+                while (listener.Pending())
+                    queued.Add(listener.AcceptTcpClient());
+                // The kernel resends a SYN after about 1 s; a connect left alive would arrive now.
+                Thread.Sleep(2500);
+                Assert.False(listener.Pending());
+            }
+            finally
+            {
+                queued.ForEach(c => c.Dispose());
+                listener.Stop();
+            }
+        }
+
+        [Fact]
         public void AutoFindsNoProtocolOnSilentListener()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             try
             {
+                var driver = new DriverCAS();
                 var ex = Assert.Throws<DriverCAS.DriverCASException>(() =>
-                    new DriverCAS().ConnectTCP((IPEndPoint)listener.LocalEndpoint, ScaleType.Auto, 1000));
+                    driver.ConnectTCP((IPEndPoint)listener.LocalEndpoint, ScaleType.Auto, 1000));
                 Assert.Equal("Не удалось определить тип весов!", ex.Message);
+                Assert.False(driver.IsTcpConnected);
             }
             finally
             {
