@@ -70,7 +70,7 @@ namespace DriverCAS_DB2_CI
     [ComVisible(true)]
     public class DriverCAS : IDriverCAS
     {
-        const int baundRate = 9600;
+        const int baudRate = 9600;
         /// <summary>
         /// Used both as the write timeout and as the pause between sending a request and reading
         /// the reply. Changing it changes how long each poll takes.
@@ -142,7 +142,7 @@ namespace DriverCAS_DB2_CI
                 // Stored before detection. An explicit type skips AutoSelectType's probing
                 // entirely.
                 type = scaleType;
-                serialPort = new SerialPort(port, baundRate);
+                serialPort = new SerialPort(port, baudRate);
                 // Kept short so the drain loop in each Update method stops quickly once the line
                 // is idle. The reply itself is given `timeout` ms to arrive before it is read.
                 serialPort.ReadTimeout = 10;
