@@ -384,12 +384,12 @@ namespace DriverCAS_DB2_CI
                 double weight = 0;
 
                 List<byte> data = new List<byte>();
-                data.Add((byte)48);
-                data.Add((byte)49);
-                data.Add((byte)82);
-                data.Add((byte)87);
-                data.Add((byte)13);
-                data.Add((byte)10);
+                data.Add(48);
+                data.Add(49);
+                data.Add(82);
+                data.Add(87);
+                data.Add(13);
+                data.Add(10);
 
                 byte[] full = new byte[28];
 
@@ -431,14 +431,14 @@ namespace DriverCAS_DB2_CI
                 double weight = 0;
 
                 List<byte> data = new List<byte>();
-                data.Add((byte)0x01);
-                data.Add((byte)0x02);
-                data.Add((byte)0x01);
-                data.Add((byte)0xf2);
-                data.Add((byte)0xe2);
-                data.Add((byte)0x03);
-                data.Add((byte)0x04);
-                data.Add((byte)0x07);
+                data.Add(0x01);
+                data.Add(0x02);
+                data.Add(0x01);
+                data.Add(0xf2);
+                data.Add(0xe2);
+                data.Add(0x03);
+                data.Add(0x04);
+                data.Add(0x07);
 
                 byte[] full = new byte[16];
                 try
@@ -486,8 +486,8 @@ namespace DriverCAS_DB2_CI
                 double weight = 0;
 
                 List<byte> data = new List<byte>();
-                data.Add((byte)0x05);
-                data.Add((byte)0x11);
+                data.Add(0x05);
+                data.Add(0x11);
 
                 byte[] full = new byte[16];
                 try
