@@ -328,8 +328,6 @@ namespace DriverCAS_DB2_CI
         {
             try
             {
-                double weight = 0;
-
                 List<byte> data = new List<byte>();
                 data.Add(0x01);
 
@@ -362,8 +360,7 @@ namespace DriverCAS_DB2_CI
                 }
                 // InvariantCulture makes '.' the decimal separator whatever the PC's locale. A
                 // field with no digits fails Parse and is wrapped like any other error.
-                weight = double.Parse(str, CultureInfo.InvariantCulture);
-                return weight;
+                return double.Parse(str, CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {
@@ -381,8 +378,6 @@ namespace DriverCAS_DB2_CI
         {
             try
             {
-                double weight = 0;
-
                 List<byte> data = new List<byte>();
                 data.Add(48);
                 data.Add(49);
@@ -413,8 +408,7 @@ namespace DriverCAS_DB2_CI
                     if (c == ',' || c == '.')
                         str += '.';
                 }
-                weight = double.Parse(str, CultureInfo.InvariantCulture);
-                return weight;
+                return double.Parse(str, CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {
@@ -428,8 +422,6 @@ namespace DriverCAS_DB2_CI
         {
             try
             {
-                double weight = 0;
-
                 List<byte> data = new List<byte>();
                 data.Add(0x01);
                 data.Add(0x02);
@@ -468,8 +460,7 @@ namespace DriverCAS_DB2_CI
                 }
                 // The field is read in hundredths. For example, "12345" becomes 123.45, and "-250"
                 // becomes -2.5.
-                weight = double.Parse(str, CultureInfo.InvariantCulture) / 100.0;
-                return weight;
+                return double.Parse(str, CultureInfo.InvariantCulture) / 100.0;
             }
             catch (Exception ex)
             {
@@ -483,8 +474,6 @@ namespace DriverCAS_DB2_CI
         {
             try
             {
-                double weight = 0;
-
                 List<byte> data = new List<byte>();
                 data.Add(0x05);
                 data.Add(0x11);
@@ -513,8 +502,7 @@ namespace DriverCAS_DB2_CI
                     if (c == ',' || c == '.')
                         str += '.';
                 }
-                weight = double.Parse(str, CultureInfo.InvariantCulture);
-                return weight;
+                return double.Parse(str, CultureInfo.InvariantCulture);
             }
             catch (Exception ex)
             {
