@@ -1,6 +1,6 @@
 // Stand-in for the weighing scale device, which these machines lack. It is not the device's
 // firmware: it listens on 127.0.0.1, and to each request of its own protocol it answers one frame
-// that carries a fixed weight, laid out as ../shared/JOBS.md describes. A request of any other
+// that carries a fixed weight, laid out as the driver reads it. A request of any other
 // protocol gets no reply, as from a real scale of that type.
 using System;
 using System.Collections.Generic;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace DriverCAS_DB2_CI.Tests
 {
-    // Job 5: link status and disconnect.
+    // Link status and disconnect.
     public class LinkTests
     {
         const string NoConnect = "Не был вызван метод Connect перед вызовом метода Update.";

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DriverCAS_DB2_CI.Tests
 {
-    // Job 3: RS-232 through a socat pseudo-terminal bridged to a TCP port on 127.0.0.1.
+    // RS-232 through a socat pseudo-terminal bridged to a TCP port on 127.0.0.1.
     public class Rs232Tests
     {
         static void OverPty(int port, Action<string> body)

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace DriverCAS_DB2_CI.Tests
 {
-    // Jobs 1, 2, 4 and 6 over TCP/IP, against the stand-in scale on 127.0.0.1.
+    // Weighing, auto-detection and errors over TCP/IP, against the stand-in scale on 127.0.0.1.
     public class TcpTests
     {
         public static TheoryData<ScaleType, double> Scales => new TheoryData<ScaleType, double>
